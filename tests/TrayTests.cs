@@ -39,6 +39,7 @@ namespace SolvaLix.Tests {
             Until(() => !(bool)Get(app, "polling"));
         }
         static string Tip(TrayApp app) { return ((NotifyIcon)Get(app, "icon")).Text; }
+        static string Header(TrayApp app) { return ((ToolStripItem)Get(app, "header")).Text; }
         static ToolStripItem Item(TrayApp app, string text) {
             return ((ContextMenuStrip)Get(app, "menu")).Items.Cast<ToolStripItem>().First(i => i.Text == text);
         }
@@ -63,7 +64,7 @@ namespace SolvaLix.Tests {
             using (TrayApp app = new TrayApp(1, 0)) {
                 Application.DoEvents();
                 Assert.Equal("易連 啟動中", Tip(app));
-                Assert.Equal("易連 啟動中", Item(app, "易連 啟動中").Text);
+                Assert.Equal("易連 啟動中", Header(app));
             }
         }
 
@@ -75,7 +76,7 @@ namespace SolvaLix.Tests {
                 Round(app);
                 Assert.Equal("易連 2.4.1・一切正常・已配對 3 台裝置", Tip(app));
                 Assert.Equal("ok", Get(app, "shownState"));
-                Assert.NotNull(Item(app, "易連 2.4.1\u3000一切正常"));
+                Assert.Equal("易連 2.4.1\u3000一切正常", Header(app));
 
                 host.Set("GET /admin/status", "200 " + json.Serialize(new { state = "problem", summary = new string('長', 70) }));
                 Round(app);
