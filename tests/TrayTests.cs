@@ -158,7 +158,7 @@ namespace SolvaLix.Tests {
                     new { label = "吧台" } },
                 lastPrint = new { at = "2026-12-13T09:12:40+08:00", label = "櫃台出單機", ok = false, test = true, message = "缺紙" },
                 problems = new[] { new { key = "a", title = "印表機連不到", message = "廚房標籤機沒有回應" } } };
-            Func<string, string> local = (format) => DateTimeOffset.Parse("2026-12-13T09:15:02+08:00").LocalDateTime.ToString(format);
+            Func<string, string, string> local = (iso, format) => DateTimeOffset.Parse(iso).LocalDateTime.ToString(format);
             using (Host host = new Host())
             using (TrayApp app = new TrayApp(host.Port, 0)) {
                 host.Set("GET /admin/status", "200 " + json.Serialize(full));
@@ -168,9 +168,9 @@ namespace SolvaLix.Tests {
                 try {
                     string text = ((TextBox)Get(form, "box")).Text;
                     Assert.Contains("電腦名稱：櫃台電腦\r\n已配對裝置：3 台\r\niPad 連線：已啟用\r\n", text);
-                    Assert.Contains("\u3000櫃台出單機：正常，" + local("HH:mm:ss") + " 檢查\r\n", text);
+                    Assert.Contains("\u3000櫃台出單機：正常，" + local("2026-12-13T09:15:02+08:00", "HH:mm:ss") + " 檢查\r\n", text);
                     Assert.Contains("\u3000廚房標籤機：連不到（連線逾時）\r\n\u3000吧台：檢查中\r\n", text);
-                    Assert.Contains("最近一次列印：" + DateTimeOffset.Parse("2026-12-13T09:12:40+08:00").LocalDateTime.ToString("yyyy/MM/dd HH:mm:ss") + "（測試）\r\n\u3000櫃台出單機：失敗，缺紙\r\n", text);
+                    Assert.Contains("最近一次列印：" + local("2026-12-13T09:12:40+08:00", "yyyy/MM/dd HH:mm:ss") + "（測試）\r\n\u3000櫃台出單機：失敗，缺紙\r\n", text);
                     Assert.Contains("需要處理：\r\n\u3000印表機連不到：廚房標籤機沒有回應", text);
 
                     host.Set("GET /admin/status", "200 " + json.Serialize(new { lan = new { status = "working" } }));
