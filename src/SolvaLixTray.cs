@@ -325,11 +325,11 @@ namespace SolvaLix {
             sb.AppendLine("已配對裝置：" + Num(s, "pairedCount") + " 台");
 
             Dictionary<string, object> lan = Obj(s, "lan");
-            string lst = lan != null ? Str(lan, "status") : "";
+            string lanStatus = lan != null ? Str(lan, "status") : "";
             // Any status other than ready, working or error, including a missing lan object, reads
             // as not enabled.
-            string lts = lst == "ready" ? "已啟用" : lst == "working" ? "設定中" : lst == "error" ? "異常：" + Str(lan, "message") : "未啟用";
-            sb.AppendLine("iPad 連線：" + lts);
+            string lanText = lanStatus == "ready" ? "已啟用" : lanStatus == "working" ? "設定中" : lanStatus == "error" ? "異常：" + Str(lan, "message") : "未啟用";
+            sb.AppendLine("iPad 連線：" + lanText);
 
             sb.AppendLine("啟動時間：" + Time(Str(s, "startedAt"), true));
             sb.AppendLine();
@@ -339,11 +339,11 @@ namespace SolvaLix {
                 sb.AppendLine("\u3000尚無列印紀錄。從網頁版印過一次之後，這裡就會開始顯示印表機狀態。");
             }
             foreach (Dictionary<string, object> p in printers) {
-                object rv; p.TryGetValue("reachable", out rv);
+                object reachable; p.TryGetValue("reachable", out reachable);
                 // A missing or non-bool reachable means the check hasn't finished yet.
-                string rs = rv is bool ? ((bool)rv ? "正常" : "連不到（" + Str(p, "message") + "）") : "檢查中";
+                string reachText = reachable is bool ? ((bool)reachable ? "正常" : "連不到（" + Str(p, "message") + "）") : "檢查中";
                 string when = Str(p, "checkedAt") != "" ? "，" + Time(Str(p, "checkedAt"), false) + " 檢查" : "";
-                sb.AppendLine("\u3000" + Str(p, "label") + "：" + rs + when);
+                sb.AppendLine("\u3000" + Str(p, "label") + "：" + reachText + when);
             }
 
             sb.AppendLine();
