@@ -392,7 +392,7 @@ namespace SolvaLix {
             Size sz = SystemInformation.SmallIconSize;
             Image logo = LoadLogo(sz.Width);
 
-            Color paper = state == "ok" ? Color.FromArgb(0x34, 0xC7, 0x59) : state == "problem" ? Color.FromArgb(0xD6, 0x45, 0x45) : Color.FromArgb(0x96, 0xA0, 0xAA);
+            Color dotColor = state == "ok" ? Color.FromArgb(0x34, 0xC7, 0x59) : state == "problem" ? Color.FromArgb(0xD6, 0x45, 0x45) : Color.FromArgb(0x96, 0xA0, 0xAA);
             using (Bitmap bmp = new Bitmap(sz.Width, sz.Height, PixelFormat.Format32bppArgb)) {
                 using (Graphics g = Graphics.FromImage(bmp)) {
                     g.SmoothingMode = SmoothingMode.AntiAlias;
@@ -406,7 +406,7 @@ namespace SolvaLix {
                     RectangleF badge = new RectangleF(sz.Width - d, sz.Height - d, d, d);
                     using (SolidBrush white = new SolidBrush(Color.White)) { g.FillEllipse(white, badge); }
                     RectangleF core = RectangleF.Inflate(badge, -ring, -ring);
-                    using (SolidBrush fill = new SolidBrush(paper)) { g.FillEllipse(fill, core); }
+                    using (SolidBrush fill = new SolidBrush(dotColor)) { g.FillEllipse(fill, core); }
                 }
 
                 // GetHicon creates an unmanaged handle. The clone is what gets kept, and the
@@ -446,9 +446,9 @@ namespace SolvaLix {
                     res < want && bestRes < want && res > bestRes) { best = k; bestRes = res; }
             }
 
-            int e2 = 6 + 16 * best;
-            int size = BitConverter.ToInt32(data, e2 + 8);
-            int offset = BitConverter.ToInt32(data, e2 + 12);
+            int bestEntry = 6 + 16 * best;
+            int size = BitConverter.ToInt32(data, bestEntry + 8);
+            int offset = BitConverter.ToInt32(data, bestEntry + 12);
             // These are the first four bytes of the PNG signature. Such images are decoded
             // straight from their slice of the file.
             if (data[offset] == 0x89 && data[offset + 1] == 0x50 && data[offset + 2] == 0x4E && data[offset + 3] == 0x47) {
